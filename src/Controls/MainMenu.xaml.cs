@@ -2,6 +2,7 @@ using NortaRix.Lib.WPF.Helpers;
 using NortaRix.Lib.WPF.Messaging;
 using NortaRix.Lib.WPF.Toolkits;
 using RenmeNo.Helpers;
+using RenmeNo.ViewModels;
 using RenmeNo.Models;
 using System;
 using System.Collections.ObjectModel;

@@ -40,14 +40,14 @@ namespace RenmeNo.Controls
                         {
                             arg.IsTsFileNotExists = false;
 
-                            Process.Start(arg.TsFilePath);
+                            Process.Start(new System.Diagnostics.ProcessStartInfo(arg.TsFilePath) { UseShellExecute = true });
                             return;
                         }
                         else if (!string.IsNullOrEmpty(arg.Mp4FilePath) && File.Exists(arg.Mp4FilePath))
                         {
                             arg.IsTsFileNotExists = false;
 
-                            Process.Start(arg.Mp4FilePath);
+                            Process.Start(new System.Diagnostics.ProcessStartInfo(arg.Mp4FilePath) { UseShellExecute = true });
                             return;
                         }
 

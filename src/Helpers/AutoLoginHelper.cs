@@ -192,7 +192,7 @@ namespace RenmeNo.Helpers
                         Swap(tmp_Chars, i, i + 1);
                     }
                     string tmp_Result;
-                    using (var tmp_FS = new FileStream(tmp_DestPath, FileMode.Open, FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ReadPermissions, FileShare.None, 2048, FileOptions.Encrypted))
+                    using (var tmp_FS = new FileStream(tmp_DestPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None, 2048, FileOptions.Encrypted))
                     {
                         var tmp_Token = LibHelper.AESDecryptFile(tmp_FS, new string(tmp_Chars))?.Trim();
                         tmp_Result = LibHelper.AESDecrypt(tmp_Token ?? string.Empty, macCode);
@@ -238,7 +238,7 @@ namespace RenmeNo.Helpers
                         {
                             Swap(tmp_Chars, i, i + 1);
                         }
-                        using (var tmp_FS = new FileStream(tmp_DestPath, FileMode.Create, FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ReadPermissions, FileShare.None, 2048, FileOptions.Encrypted))
+                        using (var tmp_FS = new FileStream(tmp_DestPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 2048, FileOptions.Encrypted))
                         {
                             LibHelper.AESEncryptFile(tmp_FS, LibHelper.AESEncrypt(token, macCode), new string(tmp_Chars));
                         }

@@ -9,10 +9,11 @@ using System.Xml.Linq;
 using NLog;
 using NortaRix.Lib.WPF.Helpers;
 using NortaRix.Lib.WPF.Interfaces;
+using RenmeNo.ViewModels;
 
 namespace RenmeNo.Helpers
 {
-    public class LoggerHelper : ILogger
+    public class LoggerHelper : NortaRix.Lib.WPF.Interfaces.ILogger
     {
         private LoggerHelper()
         {

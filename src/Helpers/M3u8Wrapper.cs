@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Threading;
 using NortaRix.Lib.WPF.Helpers;
 using RenmeNo.Models;
+using RenmeNo.ViewModels;
 using static RenmeNo.Helpers.M3U8Wrapper;
 
 namespace RenmeNo.Helpers

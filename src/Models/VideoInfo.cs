@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using NortaRix.Lib.WPF.Models;
-using RenmeNo.Enums;
+using static RenmeNo.Models.Enums;
 using System;
 
 namespace RenmeNo.Models

@@ -1,7 +1,7 @@
 using NortaRix.Lib.WPF.Messaging;
 using RenmeNo.Helpers;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -90,7 +90,7 @@ namespace RenmeNo.NortaRixVideoDownloader.Helpers
             }
             else if (item.Text == "帮助中心")
             {
-                System.Diagnostics.Process.Start(VMConfig.HelpPageUrl);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(VMConfig.HelpPageUrl) { UseShellExecute = true });
             }
             else if (item.Text == "退出设置")
             {

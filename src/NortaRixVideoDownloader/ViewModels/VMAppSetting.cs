@@ -1,7 +1,7 @@
 using NortaRix.Lib.WPF.Helpers;
 using NortaRix.Lib.WPF.ViewModels;
 using RenmeNo.Helpers;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using System;
 using System.IO;
 using System.Windows.Forms;

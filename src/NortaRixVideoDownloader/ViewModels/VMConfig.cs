@@ -15,7 +15,7 @@ using NortaRix.Lib.WPF.ViewModels;
 using RenmeNo.DALs;
 using RenmeNo.Helpers;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using RenmeNo.NortaRixVideoDownloader.ViewModels;
 
 namespace RenmeNo.ViewModels

@@ -9,7 +9,7 @@ using System.Windows.Threading;
 
 using RenmeNo.DALs;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using RenmeNo.ViewModels;
 
 using NortaRix.Lib.SQLite;

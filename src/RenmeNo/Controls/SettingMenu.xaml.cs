@@ -2,11 +2,10 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using RenmeNo.Helpers;
-using RenmeNo.Net;
-using RenmeNo.Net.NetHelper;
 using RenmeNo.NortaRixVideoDownloader.UI.Windows;
 using RenmeNo.NortaRixVideoDownloader.ViewModels;
 using RenmeNo.ViewModels;
+using VMAlterDialog = RenmeNo.ViewModels.VMAlterDialog;
 using NortaRix.Lib.WPF.Helpers;
 
 namespace RenmeNo.Controls {

@@ -66,7 +66,7 @@ namespace RenmeNo.Helpers
         private bool m_IsCanChangeState;
         private string errorStr = "当前直播暂不支持下载回放，请联系示例直播客服";
 
-        [Validation.HttpUriValidation(".m3u8")]
+        [HttpUriValidation(".m3u8")]
         public string DownloadUri
         {
             get => m_DownloadUri;
@@ -99,7 +99,7 @@ namespace RenmeNo.Helpers
             }
         }
 
-        [Validation.RequireValidation("请选择存储位置！")]
+        [RequireValidation("请选择存储位置！")]
         public string SaveFilePath
         {
             get => m_SaveFilePath;
@@ -361,10 +361,7 @@ namespace RenmeNo.Helpers
         {
             if (_thread != null)
             {
-                if (_thread.IsAlive)
-                {
-                    _thread.Abort();
-                }
+                // 下载线程由 pauseM3u8Download/stopM3u8Download 结束
                 _thread = null;
             }
         }
@@ -478,7 +475,7 @@ namespace RenmeNo.Helpers
             }
             try
             {
-                Process.Start(filePath);
+                Process.Start(new System.Diagnostics.ProcessStartInfo(filePath) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
 using NortaRix.Lib.SQLite;
-using NortaRix.Lib.WPF;
-using NortaRix.Lib.WPF.Commands;
 using NortaRix.Lib.WPF.Helpers;
 using RenmeNo.DALs;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using RenmeNo.ViewModels;
 using System;
 using System.Collections.Generic;

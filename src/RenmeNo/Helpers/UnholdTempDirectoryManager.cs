@@ -1,5 +1,4 @@
 using NortaRix.Lib.SQLite;
-using NortaRix.Lib.WPF;
 using NortaRix.Lib.WPF.Helpers;
 using RenmeNo.DALs;
 using RenmeNo.Models;

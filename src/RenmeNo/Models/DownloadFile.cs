@@ -5,7 +5,7 @@ using NortaRix.Lib.WPF.Helpers;
 using NortaRix.Lib.WPF.Models;
 
 using RenmeNo.Helpers;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 using NortaRix.Lib.SQLite;
 using NortaRix.Lib.WPF.Models;
 
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 
 using System;
 

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 
 namespace RenmeNo.Models
 {

@@ -1,6 +1,6 @@
 using NortaRix.Lib.WPF.Models;
 
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 
 using System;
 using System.Collections.ObjectModel;

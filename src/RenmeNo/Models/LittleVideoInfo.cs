@@ -1,4 +1,4 @@
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 
 namespace RenmeNo.Models
 {

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 using NortaRix.Lib.WPF.Models;
 
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 
 namespace RenmeNo.Models
 {

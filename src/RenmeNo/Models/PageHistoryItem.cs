@@ -1,7 +1,7 @@
 using NortaRix.Lib.WPF.Helpers;
 using NortaRix.Lib.WPF.Models;
 
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 
 namespace RenmeNo.Models
 {

@@ -5,7 +5,7 @@ using NortaRix.Lib.WPF.Toolkits;
 using RenmeNo.Converters;
 using RenmeNo.Helpers;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using RenmeNo.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,7 @@ using NortaRix.Lib.WPF.Helpers;
 using NortaRix.Lib.WPF.Models;
 using RenmeNo.Helpers;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -7,7 +7,7 @@ using NortaRix.Lib.WPF.Models;
 
 using RenmeNo.Helpers;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 
 namespace RenmeNo.Pages
 {

@@ -1,6 +1,6 @@
 using RenmeNo.Helpers;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 
 using System;
 using System.Diagnostics;
@@ -99,7 +99,7 @@ namespace RenmeNo.Pages
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             e.Handled = true;
-            Process.Start(ViewModels.VMConfig.CreateLiveRoomUrl);
+            Process.Start(new System.Diagnostics.ProcessStartInfo(ViewModels.VMConfig.CreateLiveRoomUrl) { UseShellExecute = true });
         }
     }
 }

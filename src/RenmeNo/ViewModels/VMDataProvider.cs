@@ -1,10 +1,8 @@
-using NortaRix.Lib;
-using NortaRix.Lib.Json;
 using NortaRix.Lib.WPF.Helpers;
 using NortaRix.Lib.WPF.Messaging;
 using RenmeNo.Helpers;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using System;
 using System.Collections;
 using System.Collections.Generic;

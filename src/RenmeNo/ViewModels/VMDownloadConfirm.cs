@@ -1,11 +1,9 @@
-using NortaRix.Lib;
-using NortaRix.Lib.WPF.Extensions;
 using NortaRix.Lib.WPF.Helpers;
 using NortaRix.Lib.WPF.Messaging;
 using NortaRix.Lib.WPF.ViewModels;
 using RenmeNo.Helpers;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,7 +8,6 @@ using NortaRix.Lib.WPF.Helpers;
 using NortaRix.Lib.WPF.ViewModels;
 using RenmeNo.Helpers;
 using RenmeNo.Models;
-using RenmeNo.Models.APIResponse;
 using RenmeNo.NortaRixVideoDownloader.Helpers;
 using RenmeNo.NortaRixVideoDownloader.ViewModels;
 

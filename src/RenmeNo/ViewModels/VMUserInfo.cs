@@ -5,14 +5,13 @@ using NortaRix.Lib.WPF.Helpers;
 using NortaRix.Lib.WPF.Models;
 using RenmeNo.Helpers;
 using RenmeNo.Models;
-using RenmeNo.Models.APIResponse;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 
 namespace RenmeNo.ViewModels
 {

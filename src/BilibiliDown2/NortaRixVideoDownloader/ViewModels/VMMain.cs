@@ -70,7 +70,7 @@ namespace RenmeNo.NortaRixVideoDownloader.ViewModels
             {
                 return _helpCommand ?? (_helpCommand = new RelayCommand(() =>
                  {
-                     System.Diagnostics.Process.Start(ConfigurationManager.AppSettings["HelpPageUrl"]);
+                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ConfigurationManager.AppSettings["HelpPageUrl"]) { UseShellExecute = true });
                  }));
             }
         }

@@ -4,7 +4,7 @@ using NortaRix.Lib.WPF.Models;
 using RenmeNo.Helpers;
 using RenmeNo.Interfaces;
 using RenmeNo.Models;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -333,7 +333,7 @@ namespace RenmeNo.Helpers
                     content.Add(new StringContent(sign), nameof(sign));
                     content.Add(new StringContent(pagerInfo.PageIndex.ToString()), "pindex");
                     content.Add(new StringContent(pagerInfo.PageSize.ToString()), "psize");
-                    if(orderBy!= OrderByType.ByDefault)
+                    if(orderBy!= OrderByType.None)
                     {
                         content.Add(new StringContent(orderBy.ToString().ToLower()), "orderby");
                         content.Add(new StringContent(orderfiled), nameof(orderfiled));
@@ -388,7 +388,7 @@ namespace RenmeNo.Helpers
                     content.Add(new StringContent(sign), nameof(sign));
                     content.Add(new StringContent(pagerInfo.PageIndex.ToString()), "pindex");
                     content.Add(new StringContent(pagerInfo.PageSize.ToString()), "psize");
-                    if (orderBy != OrderByType.ByDefault)
+                    if (orderBy != OrderByType.None)
                     {
                         content.Add(new StringContent(orderBy.ToString().ToLower()), "orderby");
                         content.Add(new StringContent(orderfiled), nameof(orderfiled));

@@ -9,6 +9,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using NortaRix.Lib.WPF.Helpers;
 using RenmeNo.Helpers;
+using RenmeNo.ViewModels;
 
 
 namespace RenmeNo.NortaRixVideoDownloader.Pages

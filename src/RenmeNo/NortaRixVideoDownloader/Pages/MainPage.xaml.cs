@@ -10,6 +10,7 @@ using RenmeNo.ViewModels;
 using RenmeNo.Helpers;
 using RenmeNo.NortaRixVideoDownloader.ViewModels;
 using RenmeNo.NortaRixVideoDownloader.Helpers;
+using VMAlterDialog = RenmeNo.NortaRixVideoDownloader.ViewModels.VMAlterDialog;
 using System.Threading.Tasks;
 using System.ComponentModel.DataAnnotations;
 using System.Windows.Threading;

@@ -137,7 +137,7 @@ namespace RenmeNo.NortaRixVideoDownloader.ViewModels
                                     if (Uri.TryCreate(RenewAddress, UriKind.Absolute, out var renewUri) &&
                                         (renewUri.Scheme == Uri.UriSchemeHttp || renewUri.Scheme == Uri.UriSchemeHttps))
                                     {
-                                        Process.Start(renewUri.AbsoluteUri);
+                                        Process.Start(new System.Diagnostics.ProcessStartInfo(renewUri.AbsoluteUri) { UseShellExecute = true });
                                     }
                                     Application.Current?.MainWindow?.Close();
                                 }

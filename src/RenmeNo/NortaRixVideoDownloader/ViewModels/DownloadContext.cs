@@ -97,8 +97,8 @@ namespace RenmeNo.NortaRixVideoDownloader.ViewModels
                     }
                 }
 
-                if (!string.IsNullOrWhiteSpace(TempFilePath) &&
-                    !Directory.Exists(Path.GetDirectoryName(TempFilePath)))
+                if (!string.IsNullOrWhiteSpace(dataContext.TempFilePath) &&
+                    !Directory.Exists(Path.GetDirectoryName(dataContext.TempFilePath)))
                 {
                     DeleteData();
                     return false;

@@ -65,7 +65,7 @@ namespace RenmeNo.ViewModels
 
                 if (LibHelper.IsUrl(url))
                 {
-                    Process.Start(url);
+                    Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
                 }
             }
             catch { }

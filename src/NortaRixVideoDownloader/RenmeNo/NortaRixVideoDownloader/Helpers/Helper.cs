@@ -1,5 +1,4 @@
 using RenmeNo.Helpers;
-using RenmeNo.NortaRixVideoDownloader.Models;
 using RenmeNo.NortaRixVideoDownloader.ViewModels;
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 using NortaRix.Lib.WPF.Helpers;
-using RenmeNo.Models.Enums;
+using static RenmeNo.Models.Enums;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
