@@ -83,6 +83,21 @@ namespace RenmeNo.Helpers
             }
         }
 
+        /// <summary>
+        /// 把一行数据发给已运行的实例
+        /// </summary>
+        internal static void Send(string line)
+        {
+            using(var client = new NamedPipeClientStream(".", ServerName, PipeDirection.Out))
+            {
+                client.Connect(3000);
+                using(var writer = new StreamWriter(client))
+                {
+                    writer.WriteLine(line);
+                }
+            }
+        }
+
         internal static void Dispose()
         {
             if(_server != null)
