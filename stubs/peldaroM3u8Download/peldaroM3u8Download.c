@@ -395,8 +395,10 @@ EXPORT int CALLCONV runM3u8Download(int taskId, const char *url, const char *sav
         report(taskId, ST_INFO, 0, "本下载模块不做转码，视频保存为 .ts 文件");
     report(taskId, ST_INFO, 0, "正在获取播放列表：%s", url);
     rc = fetch(&r, url, &playlist, &playlistLen);
-    if (rc != FETCH_OK)
+    if (rc != FETCH_OK) {
+        free(playlist);
         return finish_with_error(&r, rc);
+    }
 
     for (line = playlist; line && *line; line = next) {
         next = strchr(line, '\n');

@@ -1,0 +1,1 @@
+namespace RenmeNo.NortaRixVideoDownloader.UI.Windows { public class AppSettingWindow : System.Windows.Window { } }
