@@ -161,7 +161,7 @@ app.MapGet("/login", () => Results.Content("""
     <p>账号 <input name="username"></p>
     <p>密码 <input name="password" type="password"></p>
     <p><button type="submit">登录</button></p>
-    <p class="rule">登录即同意<a href="/page/protocol">用户协议</a></p>
+    <p class="rule">登录即同意<a href="/protocol">用户协议</a></p>
     </form></body></html>
     """, "text/html; charset=utf-8"));
 
@@ -251,7 +251,7 @@ app.MapPost("/api/GetDownloaderTopicList", (HttpRequest req) => VideoList(req, t
 app.MapPost("/api/GetDownloaderVodList", (HttpRequest req) => VideoList(req, vods, false));
 
 // 版本检查（multipart versionCode）：code 0 无新版本，1 有新版本，2 低于 minVersion 须强制更新
-app.MapPost("/api/GetVersion", async (HttpRequest req) =>
+app.MapPost("/version", async (HttpRequest req) =>
 {
     var form = await req.ReadFormAsync();
     if (!Version.TryParse(form["versionCode"], out var current))
@@ -321,7 +321,7 @@ var pages = new Dictionary<string, string>
     ["liveup"] = "直播推流",
     ["download"] = "下载新版本",
 };
-app.MapGet("/page/{name}", (string name) => pages.TryGetValue(name, out var title)
+app.MapGet("/{name}", (string name) => pages.TryGetValue(name, out var title)
     ? Results.Content($"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>{title}</title></head><body><h1>{title}</h1></body></html>", "text/html; charset=utf-8")
     : Results.NotFound());
 

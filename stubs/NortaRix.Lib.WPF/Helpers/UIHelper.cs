@@ -63,10 +63,13 @@ namespace NortaRix.Lib.WPF.Helpers
         /// </summary>
         public static int Tier => RenderCapability.Tier >> 16;
 
+        // 不带优先级的重载签名中没有 WPF 类型，调用它的方法在未加载 WPF 时也能编译执行
+        public static void BeginInvokeOnUI(Action action) => BeginInvokeOnUI(action, DispatcherPriority.Normal);
+
         /// <summary>
         /// 总是异步投递到 UI 线程（即使当前就在 UI 线程）；没有 Application 时直接执行
         /// </summary>
-        public static void BeginInvokeOnUI(Action action, DispatcherPriority priority = DispatcherPriority.Normal)
+        public static void BeginInvokeOnUI(Action action, DispatcherPriority priority)
         {
             var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher == null)
@@ -75,10 +78,12 @@ namespace NortaRix.Lib.WPF.Helpers
                 dispatcher.BeginInvoke(action, priority);
         }
 
+        public static void InvokeOnUI(Action action) => InvokeOnUI(action, DispatcherPriority.Normal);
+
         /// <summary>
         /// 同步在 UI 线程执行，返回时已执行完；已在 UI 线程或没有 Application 时直接执行
         /// </summary>
-        public static void InvokeOnUI(Action action, DispatcherPriority priority = DispatcherPriority.Normal)
+        public static void InvokeOnUI(Action action, DispatcherPriority priority)
         {
             var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher == null || dispatcher.CheckAccess())
