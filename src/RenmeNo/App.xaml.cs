@@ -5,6 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
+using System.Windows.Documents;
+using System.Windows.Navigation;
 using NortaRix.Lib.WPF.Helpers;
 using RenmeNo.Helpers;
 using RenmeNo.NortaRixVideoDownloader.Helpers;
@@ -56,6 +58,12 @@ namespace RenmeNo
                 return;
             }
             NamedPipeServer.Init(url => UIHelper.BeginInvokeOnUI(() => ReceiveUrl(url)));
+            // 友情链接等超链接用系统浏览器打开，而不是在 Frame 中导航
+            EventManager.RegisterClassHandler(typeof(Hyperlink), Hyperlink.RequestNavigateEvent, new RequestNavigateEventHandler((s, args) =>
+            {
+                args.Handled = true;
+                Process.Start(new ProcessStartInfo(args.Uri.OriginalString) { UseShellExecute = true });
+            }));
 
             M3U8Wrapper.Init();
             _ = VMConfig.MacId;

@@ -1,5 +1,6 @@
 using System.Windows;
 using RenmeNo.Helpers;
+using RenmeNo.ViewModels;
 
 namespace RenmeNo
 {
@@ -14,6 +15,7 @@ namespace RenmeNo
             spTotals.DataContext = DownloadTaskManager.Properties;
             // 选中第一个菜单项，由 MainMenu 设置 ContentPage
             Loaded += (s, e) => menu.lsb.SelectedIndex = 0;
+            VMDataProvider.StartTimer();
         }
     }
 }

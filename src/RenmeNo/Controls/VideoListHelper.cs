@@ -9,7 +9,7 @@ using System.Windows.Media;
 namespace RenmeNo.Controls
 {
     /// <summary>
-    /// 视频列表页用的附加属性：滚动到底时执行命令（分页加载）；显示带 [font color=#..]…[/font] 标记的文字（搜索关键词高亮）
+    /// 附加属性：列表滚动到底时执行命令（分页加载）；显示带 [font color=#..]…[/font] 标记的文字（搜索关键词高亮、提示框内容）
     /// </summary>
     public static class VideoListHelper
     {

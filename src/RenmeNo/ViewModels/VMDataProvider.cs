@@ -122,6 +122,14 @@ namespace RenmeNo.ViewModels
         }
 
         /// <summary>
+        /// 开始定时刷新直播间列表
+        /// </summary>
+        internal static void StartTimer()
+        {
+            m_Timer ??= new DispatcherTimer(TimeSpan.FromMinutes(1), DispatcherPriority.Normal, M_Timer_Tick, Dispatcher.CurrentDispatcher);
+        }
+
+        /// <summary>
         /// 定时获取并刷新直播间列表的任务
         /// </summary>
         static async void M_Timer_Tick(object? sender, EventArgs e)

@@ -1,20 +1,20 @@
-using System;
+using System.Threading;
 
 namespace RenmeNo.ViewModels
 {
     public static class VMLocator
     {
-        // 首次访问可能来自后台线程，故用 Lazy 保证单例
-        private static readonly Lazy<VMUserInfo> _vmUserInfo = new Lazy<VMUserInfo>(() => new VMUserInfo());
-        private static readonly Lazy<VMMain> _vmMain = new Lazy<VMMain>(() => new VMMain());
+        // 首次访问可能来自后台线程，用 LazyInitializer 保证只发布一个实例
+        private static VMUserInfo _vmUserInfo;
+        private static VMMain _vmMain;
 
         public static VMUserInfo VMUserInfo
         {
-            get { return _vmUserInfo.Value; }
+            get { return LazyInitializer.EnsureInitialized(ref _vmUserInfo, () => new VMUserInfo()); }
         }
         public static VMMain VMMain
         {
-            get { return _vmMain.Value; }
+            get { return LazyInitializer.EnsureInitialized(ref _vmMain, () => new VMMain()); }
         }
     }
 }

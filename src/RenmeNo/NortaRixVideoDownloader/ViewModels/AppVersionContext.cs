@@ -224,7 +224,7 @@ namespace RenmeNo.NortaRixVideoDownloader.ViewModels
                             RenewAddress = RenewAddress ?? string.Empty;
                             Version version = assembly.GetName().Version;
                             Version newestVersion = new Version(NewestVersion);
-                            if (newestVersion > version)
+                            if (Code != 2 && newestVersion > version) // 强制更新(2)不被普通更新覆盖
                             {
                                 Code = 1;
                             }
