@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
 using System.Windows.Documents;
+using System.Windows.Input;
 using System.Windows.Navigation;
 using NortaRix.Lib.WPF.Helpers;
 using RenmeNo.Helpers;
@@ -38,6 +39,9 @@ namespace RenmeNo
                 ExceptionHandler.Handle(args.Exception.GetBaseException(), "UnobservedTaskException");
             };
             LibHelper.Logger = LoggerHelper.Instance;
+            // 页面切换由 ViewModel 控制，不让 Frame 响应后退、前进键
+            NavigationCommands.BrowseBack.InputGestures.Clear();
+            NavigationCommands.BrowseForward.InputGestures.Clear();
 
             // 只运行一个实例：再次启动时把 m3u8 地址交给已运行的实例后退出
             m_Mutex = new Mutex(true, UIHelper.AppSingletonMutexName, out bool isFirst);
@@ -84,7 +88,13 @@ namespace RenmeNo
                 Common.CopyUrl(url);
                 return;
             }
-            LVMLocator.DownloadContext.DownloadUri = url;
+            // 在首页（显示登录按钮）时才填入地址，不打断正在进行的下载
+            if (LVMLocator.VMMain.IsShowLoginButton)
+            {
+                LVMLocator.DownloadContext.DownloadUri = url;
+            }
+            LVMLocator.VMMain.IsShowInTaskbar = true;
+            LVMLocator.VMMain.WindowState = WindowState.Normal;
             LVMLocator.VMMain.Show();
             MainWindow?.Activate();
         }

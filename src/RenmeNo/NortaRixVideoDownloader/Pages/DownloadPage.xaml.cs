@@ -69,8 +69,8 @@ namespace RenmeNo.NortaRixVideoDownloader.Pages
         {
             if (m_Context.State == Status.Running)
                 m_Context.Pause();
-            else
-                m_Context.Start();
+            else if (m_Context.State == Status.Pause || m_Context.State == Status.Stop || m_Context.State == Status.Fail)
+                m_Context.Start(); // 合并、转码中不能再次开始
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
