@@ -154,17 +154,6 @@ async Task<IResult> VideoList(HttpRequest req, JsonArray source, bool withChanne
 
 // ---------- 登录页 ----------
 
-app.MapGet("/login", () => Results.Content("""
-    <!DOCTYPE html>
-    <html><head><meta charset="utf-8"><title>登录</title></head><body>
-    <form method="post">
-    <p>账号 <input name="username"></p>
-    <p>密码 <input name="password" type="password"></p>
-    <p><button type="submit">登录</button></p>
-    <p class="rule">登录即同意<a href="/protocol">用户协议</a></p>
-    </form></body></html>
-    """, "text/html; charset=utf-8"));
-
 // 表单登录（username、password，以及登录页地址上的 machineCode）：成功返回 AutoLogin 读取的 JSON
 app.MapPost("/login", async (HttpRequest req) =>
 {
@@ -312,13 +301,11 @@ app.MapGet("/vod/{file}", (string file) =>
     return Results.NotFound();
 });
 
-// 简单页面：帮助、用户协议、创建直播间、推流、新版本下载
+// 简单页面：帮助、创建直播间、新版本下载
 var pages = new Dictionary<string, string>
 {
     ["help"] = "帮助",
-    ["protocol"] = "用户协议",
     ["createliveroom"] = "创建直播间",
-    ["liveup"] = "直播推流",
     ["download"] = "下载新版本",
 };
 app.MapGet("/{name}", (string name) => pages.TryGetValue(name, out var title)

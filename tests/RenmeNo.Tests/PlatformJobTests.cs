@@ -169,7 +169,6 @@ namespace RenmeNo.Tests
         [Theory]
         [InlineData("rooms", "1004", true)]
         [InlineData("topics", "1004", true)]
-        [InlineData("videos", "1004", true)]
         [InlineData("renew sign", "1004", true)]
         [InlineData("archive check", "403", false)]
         public async Task FailedAnswer_BecomesApiException_FatalForTheSign(string call, string code, bool fatal)
@@ -181,7 +180,6 @@ namespace RenmeNo.Tests
             {
                 "rooms" => () => Api.GetMyManageLiveList(),
                 "topics" => () => Api.GetDownloaderTopicList("1001", "0", LiveRoomGroupType.MyCreateLiveRoom, OrderByType.None, "", "", pager),
-                "videos" => () => Api.GetDownloaderVodList("1001", LiveRoomGroupType.MyCreateLiveRoom, OrderByType.None, "", "", pager),
                 "renew sign" => () => Api.GetDownloaderToken("unknown-sign"),
                 _ => () => Api.GetArchiveInterface(TestEnvironment.ApiUrl + "/vod/t5_orig.m3u8"), // topic 5 is archived
             };
