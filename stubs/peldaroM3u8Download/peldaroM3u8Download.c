@@ -2,8 +2,11 @@
  * Stand-in for the maker's native download engine peldaroM3u8Download.dll
  * (imported by M3u8Wrapper.cs). It downloads an HLS playlist over plain HTTP
  * with raw sockets: it fetches the .m3u8, then fetches its segments one after
- * another on the caller's thread and appends them into the save file,
- * reporting through the message callback with the DOWNLOADSTATUS codes.
+ * another on the caller's thread, each into a file beside the save file
+ * ("<saveFile>.<n>"), and joins them into the save file at the end, reporting
+ * through the message callback with the DOWNLOADSTATUS codes. A run started
+ * again for the same save file (after a pause, a failure or a restart) keeps
+ * the segment files already complete and fetches only the others.
  * No https, no encrypted playlists, no master playlists, no transcoding.
  * Message texts are UTF-8 in this file; on Windows they are turned into the
  * ANSI code page, since the app reads them with Marshal.PtrToStringAnsi.
@@ -59,7 +62,7 @@ typedef struct {
     int task;
     LONG generation;
     FILE *out;
-    long long written;          /* bytes appended to the save file */
+    long long written;          /* bytes fetched this run, then bytes joined into the save file */
     long long windowBytes;      /* bytes since the last speed report */
     unsigned long long windowStart;
 } run_t;
@@ -105,6 +108,8 @@ static void report_speed(run_t *r)
     double elapsed = now > r->windowStart ? (double)(now - r->windowStart) : 1.0;
     double bps = r->windowBytes * 1000.0 / elapsed, total = 0;
     int i;
+    if (r->windowBytes == 0)
+        return; /* nothing since the last report: the program takes no progress while its speed is 0 */
     g_speed[slot(r->task)] = bps;
     for (i = 0; i < MAX_TASKS; i++)
         total += g_speed[i];
@@ -320,6 +325,45 @@ static void resolve(const char *base, const char *ref, char *out, size_t size)
     }
 }
 
+/* "<saveFile>.<index>", the file of one segment; "<saveFile>.<index>.part" while it is being fetched. */
+static void segment_path(const char *saveFile, size_t index, const char *suffix, char *out, size_t size)
+{
+    snprintf(out, size, "%s.%d%s", saveFile, (int)index, suffix);
+}
+
+/* Joins the complete segment files, in order, into the save file; removes them after when deleteTempTs is set. */
+static int join_segments(run_t *r, const char *saveFile, size_t count, BOOL deleteTempTs)
+{
+    char path[4096], buf[16384];
+    size_t i, n;
+    FILE *in;
+    int rc = FETCH_OK;
+    r->out = fopen(saveFile, "wb");
+    if (!r->out)
+        return FETCH_WRITE;
+    r->written = 0;
+    for (i = 0; i < count && rc == FETCH_OK; i++) {
+        segment_path(saveFile, i, "", path, sizeof path);
+        in = fopen(path, "rb");
+        if (!in)
+            continue; /* skipped with 404 */
+        while ((n = fread(buf, 1, sizeof buf, in)) > 0 && rc == FETCH_OK) {
+            if (fwrite(buf, 1, n, r->out) != n)
+                rc = FETCH_WRITE;
+            r->written += (long long)n;
+        }
+        fclose(in);
+    }
+    if (fclose(r->out) != 0)
+        rc = FETCH_WRITE;
+    r->out = NULL;
+    for (i = 0; i < count && rc == FETCH_OK && deleteTempTs; i++) {
+        segment_path(saveFile, i, "", path, sizeof path);
+        remove(path);
+    }
+    return rc;
+}
+
 /* Ends a run: silently when it was paused/stopped, else with an error message (status 1). */
 static int finish_with_error(run_t *r, int rc)
 {
@@ -373,14 +417,15 @@ EXPORT BOOL CALLCONV isSupportHardwareTranscode(void)
 /*
  * Downloads url into saveFile on the calling thread. Returns 0 when done,
  * 1 when paused/stopped, -1 on error (reported through the callback).
- * deleteTempTs, threads and forceCombine have nothing to act on here
- * (no temp segment files, one connection at a time); softEncode needs transcoding.
+ * deleteTempTs removes the segment files once joined; threads and forceCombine
+ * have nothing to act on here (one connection at a time, the segments are
+ * always joined); softEncode needs transcoding.
  */
 EXPORT int CALLCONV runM3u8Download(int taskId, const char *url, const char *saveFile, BOOL deleteTempTs,
                                     int threads, BOOL forceCombine, BOOL toMp4, BOOL fpsSync, BOOL softEncode)
 {
     run_t r;
-    char *playlist = NULL, *line, *next, **segments = NULL, segmentUrl[4096];
+    char *playlist = NULL, *line, *next, **segments = NULL, segmentUrl[4096], part[4096], done[4096];
     size_t playlistLen, count = 0, i;
     int rc, percent;
 
@@ -388,7 +433,7 @@ EXPORT int CALLCONV runM3u8Download(int taskId, const char *url, const char *sav
     r.task = taskId;
     r.generation = INCREMENT(&g_generation[slot(taskId)]);
     r.windowStart = now_ms();
-    (void)deleteTempTs, (void)threads, (void)forceCombine, (void)softEncode;
+    (void)threads, (void)forceCombine, (void)softEncode;
 
     report(taskId, ST_DOWNLOAD_TASKID, taskId, "开始下载任务 %d", taskId);
     if (toMp4 || fpsSync)
@@ -420,21 +465,37 @@ EXPORT int CALLCONV runM3u8Download(int taskId, const char *url, const char *sav
     }
     report(taskId, ST_INFO, (int)count, "播放列表共 %d 个视频片段", (int)count);
 
-    r.out = fopen(saveFile, "wb");
-    if (!r.out) {
-        free(segments);
-        free(playlist);
-        g_speed[slot(taskId)] = 0;
-        report(taskId, ST_ERROR, 0, "下载失败，无法创建文件：%s", saveFile);
-        return -1;
-    }
     for (i = 0; i < count; i++) {
         if (stopped(&r)) {
             rc = FETCH_STOPPED;
             break;
         }
+        segment_path(saveFile, i, "", done, sizeof done);
+        if ((r.out = fopen(done, "rb")) != NULL) {
+            /* complete from an earlier run */
+            fclose(r.out);
+            r.out = NULL;
+            rc = FETCH_OK;
+            continue;
+        }
+        segment_path(saveFile, i, ".part", part, sizeof part);
+        r.out = fopen(part, "wb");
+        if (!r.out) {
+            free(segments);
+            free(playlist);
+            g_speed[slot(taskId)] = 0;
+            report(taskId, ST_ERROR, 0, "下载失败，无法创建文件：%s", part);
+            return -1;
+        }
         resolve(url, segments[i], segmentUrl, sizeof segmentUrl);
         rc = fetch(&r, segmentUrl, NULL, NULL);
+        if (fclose(r.out) != 0 && rc == FETCH_OK)
+            rc = FETCH_WRITE;
+        r.out = NULL;
+        if (rc == FETCH_OK && rename(part, done) != 0)
+            rc = FETCH_WRITE;
+        if (rc != FETCH_OK)
+            remove(part);
         if (rc == 404) {
             report(taskId, ST_404_JUMP, 404, "视频片段 %d 不存在(404)，已跳过", (int)i + 1);
             continue;
@@ -449,7 +510,9 @@ EXPORT int CALLCONV runM3u8Download(int taskId, const char *url, const char *sav
     free(playlist);
     if (rc != FETCH_OK && rc != 404)
         return finish_with_error(&r, rc);
-    fclose(r.out);
+    rc = join_segments(&r, saveFile, count, deleteTempTs);
+    if (rc != FETCH_OK)
+        return finish_with_error(&r, rc);
     g_speed[slot(taskId)] = 0;
     if (r.written == 0) {
         report(taskId, ST_ERROR, 0, "下载失败，没有下载到任何视频片段");
