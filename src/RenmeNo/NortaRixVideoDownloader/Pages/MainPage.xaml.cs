@@ -72,6 +72,8 @@ namespace RenmeNo.NortaRixVideoDownloader.Pages
             }
 
             InitDownloadUri();
+            IsHasError = string.IsNullOrEmpty(LVMLocator.DownloadContext["DownloadUri"]) &&
+                      string.IsNullOrEmpty(LVMLocator.DownloadContext["SaveFilePath"]);
             await GetHardDiskFreeSpaceInfo();
             await this.Dispatcher.BeginInvoke(new Action(() =>
             {
