@@ -17,22 +17,6 @@ namespace NortaRix.Lib.SQLite
         // 各数据库文件都放在 LocalApplicationData\<程序目录>\<作用域> 下
         private const string AppFolderName = "NortaRixVideoDownloader";
 
-        // 每个数据库文件及其表（Id 用 AUTOINCREMENT，DAL 会重置 sqlite_sequence）
-        private static readonly Dictionary<string, string> s_Schemas = new Dictionary<string, string>
-        {
-            ["download.db"] = @"
-CREATE TABLE IF NOT EXISTS DownloadFile (Id INTEGER PRIMARY KEY AUTOINCREMENT, Url TEXT, Name TEXT, State INTEGER NOT NULL DEFAULT 0,
-  Progress INTEGER NOT NULL DEFAULT 0, IsAutoToMp4 INTEGER NOT NULL DEFAULT 0, SaveDirectory TEXT, TempFilePath TEXT,
-  FinishLength INTEGER NULL, TotalLength INTEGER NULL, CreateTime DATETIME, TsFilePath TEXT, Mp4FilePath TEXT, Error TEXT,
-  TsFileMd5 TEXT, VideoType INTEGER NOT NULL DEFAULT 0, Cover TEXT, Ext1 TEXT);
-CREATE TABLE IF NOT EXISTS DownloadHistory (Id INTEGER PRIMARY KEY AUTOINCREMENT, Url TEXT, Name TEXT, IsAutoToMp4 INTEGER NOT NULL DEFAULT 0,
-  Length INTEGER NOT NULL DEFAULT 0, SaveDirectory TEXT, VideoType INTEGER NOT NULL DEFAULT 0, Cover TEXT, TsFilePath TEXT,
-  Mp4FilePath TEXT, CreateTime DATETIME, TempDirectory TEXT, TsFileMd5 TEXT, Ext1 TEXT);
-CREATE TABLE IF NOT EXISTS Config (Name TEXT PRIMARY KEY, Value TEXT);",
-            ["unholdtempfiles.db"] = @"
-CREATE TABLE IF NOT EXISTS UnholdDirectory (Id INTEGER PRIMARY KEY AUTOINCREMENT, DirectoryPath TEXT, CreateTime DATETIME);"
-        };
-
         // 当前作用域的数据库目录，由 InitDbFiles 设置
         private static string s_DbFolder;
 
@@ -50,7 +34,7 @@ CREATE TABLE IF NOT EXISTS UnholdDirectory (Id INTEGER PRIMARY KEY AUTOINCREMENT
             => new SqliteConnectionStringBuilder { DataSource = file, DefaultTimeout = 10 }.ToString();
 
         /// <summary>
-        /// 选定作用域（登录后为用户 UID，登录前为程序标识）的数据库目录，创建库文件和全部表
+        /// 选定作用域（登录后为用户 UID，登录前为程序标识）的数据库目录，创建库文件并执行程序提供的建表脚本
         /// </summary>
         public static Task InitDbFiles(string scope)
         {
@@ -60,11 +44,12 @@ CREATE TABLE IF NOT EXISTS UnholdDirectory (Id INTEGER PRIMARY KEY AUTOINCREMENT
                 var name = new string(scope.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
                 var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolderName, name);
                 Directory.CreateDirectory(folder);
-                foreach (var schema in s_Schemas)
+                // 程序目录下每个 <库文件名>.sql 是该库文件的建表脚本（由程序随 DAL 提供）
+                foreach (var script in Directory.GetFiles(AppContext.BaseDirectory, "*.db.sql"))
                 {
-                    using var connection = new SqliteConnection(ConnectionString(Path.Combine(folder, schema.Key)));
+                    using var connection = new SqliteConnection(ConnectionString(Path.Combine(folder, Path.GetFileNameWithoutExtension(script))));
                     connection.Open();
-                    connection.Execute("PRAGMA journal_mode=WAL;" + schema.Value);
+                    connection.Execute("PRAGMA journal_mode=WAL;" + File.ReadAllText(script));
                 }
                 s_DbFolder = folder;
                 return Task.CompletedTask;

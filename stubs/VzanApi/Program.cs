@@ -104,7 +104,7 @@ int CompareValues(JsonNode a, JsonNode b)
     return string.CompareOrdinal(a?.ToString(), b?.ToString());
 }
 
-// 话题/小视频列表：按直播间(zbid)或频道(cid，"0"为全部频道)筛选，key 搜标题，orderby/orderfiled 排序，pindex/psize 分页，总数放在 code
+// 话题/小视频列表：按直播间(zbid)或频道(cid，"0"为全部频道)筛选，key 搜 Id 或标题，orderby/orderfiled 排序，pindex/psize 分页，总数放在 code
 async Task<IResult> VideoList(HttpRequest req, JsonArray source, bool withChannelName)
 {
     var form = await req.ReadFormAsync();
@@ -124,7 +124,7 @@ async Task<IResult> VideoList(HttpRequest req, JsonArray source, bool withChanne
     }
     if (!string.IsNullOrWhiteSpace(key))
     {
-        list = list.Where(v => ((string)v["title"]).Contains(key.Trim(), StringComparison.OrdinalIgnoreCase));
+        list = list.Where(v => v["Id"].ToString() == key.Trim() || ((string)v["title"]).Contains(key.Trim(), StringComparison.OrdinalIgnoreCase));
     }
     if (orderby == "asc" || orderby == "desc")
     {
