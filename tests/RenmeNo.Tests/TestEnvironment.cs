@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using RenmeNo.ViewModels;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+[assembly: Xunit.TestFramework("RenmeNo.Tests.TestRun", "RenmeNo.Tests")]
 
 namespace RenmeNo.Tests
 {
@@ -20,6 +25,8 @@ namespace RenmeNo.Tests
         /// The stand-in's build output (VzanApi.dll and data.json).
         /// </summary>
         internal static string ApiDirectory { get; private set; }
+
+        private static readonly List<Process> s_Apis = new List<Process>();
 
         [ModuleInitializer]
         internal static void Init()
@@ -51,7 +58,7 @@ namespace RenmeNo.Tests
         }
 
         /// <summary>
-        /// Starts the API stand-in found in the folder on a free port; it ends with the test run. Returns its address.
+        /// Starts the API stand-in found in the folder on a free port; StopApis ends it with the test run. Returns its address.
         /// </summary>
         internal static string StartApi(string directory)
         {
@@ -61,13 +68,44 @@ namespace RenmeNo.Tests
                 UseShellExecute = false,
                 WorkingDirectory = directory,
             });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => api.Kill(true);
+            lock (s_Apis)
+            {
+                s_Apis.Add(api);
+            }
             string line;
             while ((line = api.StandardOutput.ReadLine()) != null && !line.Contains("Now listening on: "))
             {
             }
             api.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
             return line.Substring(line.IndexOf("http://", StringComparison.Ordinal)).Trim();
+        }
+
+        /// <summary>
+        /// Ends every API stand-in that the tests started.
+        /// </summary>
+        internal static void StopApis()
+        {
+            lock (s_Apis)
+            {
+                s_Apis.ForEach(api => api.Kill(true));
+                s_Apis.Clear();
+            }
+        }
+    }
+
+    /// <summary>
+    /// xunit's own test framework, which at the end of the run also ends the API stand-ins that the tests started.
+    /// </summary>
+    public class TestRun : XunitTestFramework, IDisposable
+    {
+        public TestRun(IMessageSink messageSink) : base(messageSink)
+        {
+        }
+
+        void IDisposable.Dispose()
+        {
+            TestEnvironment.StopApis();
+            base.Dispose();
         }
     }
 }
