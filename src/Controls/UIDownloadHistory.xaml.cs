@@ -111,7 +111,7 @@ namespace RenmeNo.Controls
                             }
                         }
 
-                        arg.IsDirectoryNotExists = tsNotExists || directoryNotExists;
+                        arg.IsDirectoryNotExists = directoryNotExists;
                         arg.IsTsFileNotExists = tsNotExists;
 
                         //文件夹不存在

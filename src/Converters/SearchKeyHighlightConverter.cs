@@ -42,7 +42,7 @@ namespace RenmeNo.Converters
                 return source;
             }
 
-            return Regex.Replace(source, searchKey, m_MatchEvaluator, RegexOptions.IgnoreCase);
+            return Regex.Replace(source, Regex.Escape(searchKey), m_MatchEvaluator, RegexOptions.IgnoreCase);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -71,7 +71,10 @@ namespace RenmeNo.Helpers
             {
                 try
                 {
-                    server.Disconnect();
+                    if(server.IsConnected)
+                    {
+                        server.Disconnect();
+                    }
                     if(_server != null)
                     {
                         server.BeginWaitForConnection(CallBackReceiveData, _server);

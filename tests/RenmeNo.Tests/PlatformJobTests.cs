@@ -128,6 +128,28 @@ namespace RenmeNo.Tests
             Assert.Equal(Common.GetLiveRoomPageUri(LiveRoomVideoPageType.Gambit, "G0", "1001"), firstPage);
         }
 
+        [Fact]
+        public async Task RoomTree_DropsTheRoomsThatAreNoLongerTheUsers()
+        {
+            await Session.LoadRoomTree();
+            try
+            {
+                VMLocator.VMUserInfo.AutoLogin(await Session.SignIn("partner", "partner123"), true);
+                await VMDataProvider.RefreshLiveRoomTreeView();
+
+                var groups = VMDataProvider.LiveRoomTreeViewItemsSource;
+                Assert.Equal(new[] { "2001" }, groups[0].Children.Select(r => r.Id));
+                Assert.Equal(new[] { "1001" }, groups[1].Children.Select(r => r.Id));
+                Assert.Equal(new[] { "102" }, groups[2].Children.Select(r => r.Id));
+                Assert.Equal(groups.SelectMany(g => g.Children).Cast<GroupLiveRoomInfo2>().SelectMany(r => r.Children), VMDataProvider.LiveRoomList);
+            }
+            finally
+            {
+                await Session.LogIn();
+                await VMDataProvider.RefreshLiveRoomTreeView();
+            }
+        }
+
         // Group and order go as int: xunit drops a theory whose data holds an enum of the app assembly.
         [Theory]
         [InlineData("1001", "102", (int)LiveRoomGroupType.MyCreateLiveRoom, (int)OrderByType.Desc, "sort", "", 2, 3, "11", 4)]

@@ -457,6 +457,7 @@ namespace RenmeNo.ViewModels
                     {
                         await dal.SaveConfig(m_DictConfig.Select(s => new Config { Name = s.Key, Value = s.Value }));
                         trans.Commit();
+                        m_DictIsHasChanged = false;
                     }
                     catch (Exception ex)
                     {
@@ -465,7 +466,6 @@ namespace RenmeNo.ViewModels
                     }
                 }
             }
-            m_DictIsHasChanged = false;
         }
         #endregion
     }

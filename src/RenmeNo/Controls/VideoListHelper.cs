@@ -16,7 +16,9 @@ namespace RenmeNo.Controls
         public static readonly DependencyProperty ScrollToEndCommandProperty = DependencyProperty.RegisterAttached("ScrollToEndCommand", typeof(ICommand), typeof(VideoListHelper),
             new PropertyMetadata(null, (d, e) =>
             {
-                if (e.OldValue == null)
+                if (e.NewValue == null)
+                    ((UIElement)d).RemoveHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(OnScrollChanged));
+                else if (e.OldValue == null)
                     ((UIElement)d).AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(OnScrollChanged));
             }));
 

@@ -582,17 +582,17 @@ namespace RenmeNo.Pages
                         PagerInfo.TotalRecordCount = pager.TotalRecordCount;
                         foreach (VideoInfo video in list)
                         {
+                            CheckSelectable(video);
+                            video.IsSelected = IsAllSelected || selectedVideos.Remove(video.Id);
+                            if (video.VideoState == VideoStatus.nopush)
+                            {
+                                video.Cover = string.Empty;
+                                noPushCount++;
+                            }
                             if (newCount < ItemsSource.Count)
                             {
-                                CheckSelectable(video);
-                                video.IsSelected = IsAllSelected || selectedVideos.Remove(video.Id);
                                 item = ItemsSource[newCount];
                                 item.ClearReference();
-                                if (video.VideoState == VideoStatus.nopush)
-                                {
-                                    video.Cover = string.Empty;
-                                    noPushCount++;
-                                }
                                 ItemsSource[newCount] = video;
                             }
                             else

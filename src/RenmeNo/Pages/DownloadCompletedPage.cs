@@ -209,7 +209,7 @@ namespace RenmeNo.Pages
                     else
                     {
                         downloadHistory.IsTsFileNotExists = true;
-                        downloadHistory.IsDirectoryNotExists = true;
+                        downloadHistory.IsDirectoryNotExists = false;
                     }
                 }
                 else
@@ -267,6 +267,7 @@ namespace RenmeNo.Pages
             try
             {
                 m_PathCheckDispatcherTimer?.Stop();
+                PagerInfo.PageIndex = pageIndex;
 
                 // 先SKIP掉内存中已有的条目，再重新获取剩余的条目，避免出现重复
                 var query = DownloadTaskManager.DownloadHistoryList.Skip(

@@ -52,12 +52,11 @@ namespace RenmeNo.Pages
 
         protected override async void OnFirstLoaded()
         {
+            menu.SelectedIndex = 0;
             try
             {
                 lsbFriendLink.ItemsSource =
                     await APICallerFactory.DownloadAPICaller.GetFriendLinkList();
-
-                menu.SelectedIndex = 0;
             }
             catch
             {

@@ -63,7 +63,7 @@ namespace RenmeNo.ViewModels
             }
 
             //创建一级和二级目录
-            if (LiveRoomTreeViewItemsSource.Count < 1)
+            if (LiveRoomTreeViewItemsSource.Count < 1 && dict is not null)
             {
                 GroupLiveRoomInfo1 groupData;
                 foreach (var kv in dict)
@@ -106,6 +106,12 @@ namespace RenmeNo.ViewModels
                 {
                     var group2 = group1.Children.FirstOrDefault(f => f.Id == item.Id) as GroupLiveRoomInfo2;
                     UpdateGroupLiveRoomInfo2(group1, group2, item, videoPageTypeArr);
+                }
+                //删除服务器上已不存在的直播间
+                foreach (var group2 in group1.Children.Where(w => !kv.Value.Any(a => a.Id == w.Id)).ToList())
+                {
+                    group1.Children.Remove(group2);
+                    LiveRoomList.RemoveAll(r => r.Parent == group2);
                 }
             }
 

@@ -319,7 +319,7 @@ namespace RenmeNo.ViewModels
                     VideoTilte = sb.Remove(0, 1).ToString();
                     VideoCount = count;
                 }
-            });
+            }).ContinueWith(t => LibHelper.LogFatal(t.Exception, $"{nameof(VMDownloadConfirm)}::{nameof(OnLoaded)}"), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private async void GetHardDiskFreeSpaceInfo()

@@ -28,12 +28,15 @@ namespace RenmeNo.NortaRixVideoDownloader.Pages
 
             this.Loaded += MainPage_Loaded;
             this.Loaded += MainPage_Loaded1;
+            this.Unloaded += (s, e) => LVMLocator.DownloadContext.PropertyChanged -= DownloadContext_PropertyChanged;
         }
 
         private async void MainPage_Loaded1(object sender, RoutedEventArgs e)
         {
             if (_isLoad)
             {
+                LVMLocator.DownloadContext.PropertyChanged -= DownloadContext_PropertyChanged;
+                LVMLocator.DownloadContext.PropertyChanged += DownloadContext_PropertyChanged;
                 await GetHardDiskFreeSpaceInfo();
             }
         }

@@ -76,9 +76,9 @@ namespace RenmeNo.ViewModels
         {
             //防止连续调用
             if (m_IsLogining) return JsValue.UndefinedValue();
-            m_IsLogining = true;
 
             if (JsValue.ArgCount(es) < 1) return JsValue.UndefinedValue();
+            m_IsLogining = true;
 
             JsValue arg0 = JsValue.Arg(es, 0);
             string jsonStr = arg0.ToString(es);
@@ -101,11 +101,19 @@ namespace RenmeNo.ViewModels
                 VMLocator.VMUserInfo.LoginType = accountResult.ToInt32(accountResult.JsExecState) == 1 ? 0 : 1;
             }
 
-            VMLocator.VMUserInfo.AutoLogin(jsonStr, false, () =>
+            try
             {
-                //关掉窗口
-                DialogResult = true;
-            });
+                VMLocator.VMUserInfo.AutoLogin(jsonStr, false, () =>
+                {
+                    //关掉窗口
+                    DialogResult = true;
+                });
+            }
+            catch
+            {
+                m_IsLogining = false;
+                throw;
+            }
             return JsValue.UndefinedValue();
         }
 
