@@ -18,15 +18,6 @@ if (string.IsNullOrEmpty(builder.Configuration["urls"]))
 }
 var app = builder.Build();
 
-// 客户端拼出的地址是 ArchiveApiUrl + "/" + "/filestorage/isurlarchive"，路径里会有双斜杠
-app.Use((ctx, next) =>
-{
-    if (ctx.Request.Path.Value.EndsWith("/filestorage/isurlarchive"))
-    {
-        ctx.Request.Path = "/filestorage/isurlarchive";
-    }
-    return next(ctx);
-});
 app.UseRouting();
 
 var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")));

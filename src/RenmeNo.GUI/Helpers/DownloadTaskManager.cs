@@ -391,32 +391,35 @@ namespace RenmeNo.Helpers
                     // 取消源
                     int taskId = 0;
                     BaseDownloadContext context = null;
-                    foreach (var item in m_RunningDict)
-                    {
-                        if (Common.M3U8UrlEquals(item.Value.DownloadUri, downloadFile.Url))
-                        {
-                            taskId = item.Key;
-                            context = item.Value;
-                            break;
-                        }
-                    }
                     var  isCanceled = false;
-                    if (taskId > 0)
+                    lock (m_RunningDict)
                     {
-                        if (!isSuccessful && downloadFile.Progress < 100)
+                        foreach (var item in m_RunningDict)
                         {
-                            context.Cancel();
-                            isCanceled = true;
+                            if (Common.M3U8UrlEquals(item.Value.DownloadUri, downloadFile.Url))
+                            {
+                                taskId = item.Key;
+                                context = item.Value;
+                                break;
+                            }
                         }
-                        m_RunningDict.Remove(taskId);                // 将当前列表中也删除
-                        m_WaitQueue.Remove(downloadFile);
-                        if (!m_TaskIdList.Contains(taskId))
-                            m_TaskIdList.Add(taskId);               // 保证队列中任务数的数量刚刚好
-                        downloadFile.TaskId = -1;               // 修改成无效的TaskId
-                        if (m_RunningDict.Count < 1)
+                        m_WaitQueue.Remove(downloadFile);             // 等待中未运行的任务也要移出等待队列
+                        if (taskId > 0)
                         {
-                            Properties.TotalSpeed = 0;
-                            Properties.TotalSpeedUnit = " M/s";
+                            if (!isSuccessful && downloadFile.Progress < 100)
+                            {
+                                context.Cancel();
+                                isCanceled = true;
+                            }
+                            m_RunningDict.Remove(taskId);                // 将当前列表中也删除
+                            if (!m_TaskIdList.Contains(taskId))
+                                m_TaskIdList.Add(taskId);               // 保证队列中任务数的数量刚刚好
+                            downloadFile.TaskId = -1;               // 修改成无效的TaskId
+                            if (m_RunningDict.Count < 1)
+                            {
+                                Properties.TotalSpeed = 0;
+                                Properties.TotalSpeedUnit = " M/s";
+                            }
                         }
                     }
                     downloadFile.MessageAction = null;

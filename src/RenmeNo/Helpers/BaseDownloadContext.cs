@@ -579,7 +579,7 @@ namespace RenmeNo.Helpers
             SpeedUnit = " Mb/s";
             if (m_MsgCached.Length > 0)
             {
-                SendMessageAction(m_MsgCached.ToString(), false);
+                SendMessageAction(null, true);
                 m_MsgCached.Clear();
             }
             IsCanChangeState = true;

@@ -595,7 +595,11 @@ namespace RenmeNo.Helpers
                     process.StartInfo.WorkingDirectory = LibHelper.BaseDirectory;
                     process.StartInfo.Arguments = " -i \"" + videoPath + "\" -y -f image2 -ss " + cutTimeFrame + " -t 0.001 -s " + widthAndHeight + " \"" + filePath + "\"";
                     process.Start();
-                    process.WaitForExit(10000);
+                    if (!process.WaitForExit(10000))
+                    {
+                        process.Kill();
+                        return "";
+                    }
                     return filePath;
                 }
                 catch

@@ -190,19 +190,19 @@ namespace RenmeNo.Helpers
 
                         if (jObject == null)
                         {
-                            return;
+                            continue;
                         }
 
                         if (!jObject.TryGetValue("ApplicationPath", out jToken))
                         {
-                            return;
+                            continue;
                         }
                         
                         applicationPath = jToken.Value<string>();
 
                         if (!LibHelper.IsDriveLetterPath(applicationPath))
                         {
-                            return;
+                            continue;
                         }
 
                         if (m_RmovedJumpTask.Cast<JumpTask>().Any(a => string.Equals( a.ApplicationPath,applicationPath,StringComparison.OrdinalIgnoreCase)))
@@ -212,7 +212,7 @@ namespace RenmeNo.Helpers
 
                         if (!jObject.TryGetValue("Title", out jToken))
                         {
-                            return;
+                            continue;
                         }
                         
                         title = jToken.Value<string>();

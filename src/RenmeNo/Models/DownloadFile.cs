@@ -314,12 +314,16 @@ namespace RenmeNo.Models
         internal void SetUIMessageAction(Action<string, bool> action, Action<string[]> initAction)
         {
             var Message = this.Message;
-            UIHelper.BeginInvokeOnUI(async () =>
+            UIHelper.BeginInvokeOnUI(() =>
             {
-                if (initAction != null && Message != null)
-                    initAction.Invoke(await Message.Take(Math.Min(Message.Count, MessageMaxCount + 2)).ToArrayAsync());
+                // 与下载线程的 OnMessageAction 同一把锁（MethodImplOptions.Synchronized 锁的是 this）
+                lock (this)
+                {
+                    if (initAction != null && Message != null)
+                        initAction.Invoke(Message.Take(Math.Min(Message.Count, MessageMaxCount + 2)).ToArray());
 
-                uiMessageAction = action;
+                    uiMessageAction = action;
+                }
             }, DispatcherPriority.Normal);
         }
 

@@ -144,7 +144,7 @@ namespace RenmeNo.Helpers
                 using (StringContent content = new StringContent(jsonData))
                 {
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    using (var rsp = await client.PostAsync(GetArchiveRequestUrl("/filestorage/isurlarchive"), content))
+                    using (var rsp = await client.PostAsync(GetArchiveRequestUrl("filestorage/isurlarchive"), content))
                     {
                         rsp.EnsureSuccessStatusCode();
                         var json = await rsp.Content.ReadAsStringAsync();

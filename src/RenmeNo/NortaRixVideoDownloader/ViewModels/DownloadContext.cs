@@ -84,8 +84,17 @@ namespace RenmeNo.NortaRixVideoDownloader.ViewModels
                 if (!File.Exists(dataContextFile))
                     return false;
 
-                var json = File.ReadAllText(dataContextFile);
-                var dataContext = JsonConvert.DeserializeObject<DownloadContext>(json);
+                DownloadContext dataContext;
+                try
+                {
+                    var json = File.ReadAllText(dataContextFile);
+                    dataContext = JsonConvert.DeserializeObject<DownloadContext>(json);
+                }
+                catch
+                {
+                    DeleteData();
+                    return false;
+                }
                 if (dataContext == null)
                     return false;
                 if (!Directory.Exists(dataContext.SaveDirectoryName))
