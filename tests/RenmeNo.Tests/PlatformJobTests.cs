@@ -121,7 +121,7 @@ namespace RenmeNo.Tests
             Assert.Equal(new[] { "1001", "1002" }, groups[0].Children.Select(r => r.Id));
             Assert.Equal(new[] { "2001" }, groups[1].Children.Select(r => r.Id));
             Assert.Equal(new[] { "201" }, groups[2].Children.Select(r => r.Id));
-            Assert.All(groups.SelectMany(g => g.Children).Cast<GroupLiveRoomInfo2>(), room =>
+            Assert.All(groups.SelectMany(g => g.Children).Cast<GroupLiveRoomInfo>(), room =>
                 Assert.Equal(new[] { LiveRoomVideoPageType.Gambit, LiveRoomVideoPageType.LittleVideo }, room.Children.Select(p => p.PageType)));
             Assert.Equal(8, VMDataProvider.LiveRoomList.Count);
             // the first room's topics page is opened
@@ -141,7 +141,7 @@ namespace RenmeNo.Tests
                 Assert.Equal(new[] { "2001" }, groups[0].Children.Select(r => r.Id));
                 Assert.Equal(new[] { "1001" }, groups[1].Children.Select(r => r.Id));
                 Assert.Equal(new[] { "102" }, groups[2].Children.Select(r => r.Id));
-                Assert.Equal(groups.SelectMany(g => g.Children).Cast<GroupLiveRoomInfo2>().SelectMany(r => r.Children), VMDataProvider.LiveRoomList);
+                Assert.Equal(groups.SelectMany(g => g.Children).Cast<GroupLiveRoomInfo>().SelectMany(r => r.Children), VMDataProvider.LiveRoomList);
             }
             finally
             {

@@ -16,7 +16,7 @@ namespace RenmeNo.Converters
                 return DependencyProperty.UnsetValue;
             }
 
-            ReferenceX<VideoInfo> source = value as ReferenceX<VideoInfo>;
+            ObjectReference<VideoInfo> source = value as ObjectReference<VideoInfo>;
             if (source == null)
             {
                 return DependencyProperty.UnsetValue;

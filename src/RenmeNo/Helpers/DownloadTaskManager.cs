@@ -48,7 +48,7 @@ namespace RenmeNo.Helpers
         /// </summary>
         public static ObservableCollection<DownloadFile> DownloadFileList { get; } = new ObservableCollection<DownloadFile>();
         public static ObservableCollection<DownloadHistory> DownloadHistoryList { get; } = new ObservableCollection<DownloadHistory>();
-        public static PropertityX Properties { get; } = new PropertityX();
+        public static ProgressProperties Properties { get; } = new ProgressProperties();
 
         /// <summary>
         /// 初始化下载文件管理
@@ -795,7 +795,7 @@ namespace RenmeNo.Helpers
             context.ProcessM3u8DownloadMessage(nDownloadTaskId, nStatus, nExValue, szMessage);
         }
         #region 进度属性
-        public class PropertityX : ObservableObject
+        public class ProgressProperties : ObservableObject
         {
             private int m_CompletedCount;
             private double m_TotalProgress;

@@ -10,7 +10,7 @@ namespace RenmeNo.Models
     /// <summary>
     /// 分组的直播间信息
     /// </summary>
-    public class GroupLiveRoomInfo2 : LiveRoomInfo
+    public class GroupLiveRoomInfo : LiveRoomInfo
     {
         public ObservableCollection<LiveRoomInfo> Children { get; } = new ObservableCollection<LiveRoomInfo>();
     }
@@ -18,7 +18,7 @@ namespace RenmeNo.Models
     /// <summary>
     /// 分组的直播间信息
     /// </summary>
-    public class GroupLiveRoomInfo1 : GroupLiveRoomInfo2
+    public class LiveRoomGroupInfo : GroupLiveRoomInfo
     {
         public Uri Icon { get; set; }
     }

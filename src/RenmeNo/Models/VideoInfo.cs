@@ -14,14 +14,14 @@ namespace RenmeNo.Models
         /// <summary>
         /// 视频的引用对象，如果不为<see cref="null"/>时，此对象允许外部访问
         /// </summary>
-        public ReferenceX<VideoInfo> Ref { get; private set; }
+        public ObjectReference<VideoInfo> Ref { get; private set; }
         #endregion
 
         #region 构造函数
         /// <summary>
         /// 视频信息
         /// </summary>
-        public VideoInfo() => Ref = new ReferenceX<VideoInfo>(this);
+        public VideoInfo() => Ref = new ObjectReference<VideoInfo>(this);
         #endregion
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace RenmeNo.ViewModels
         /// <summary>
         /// 直播间树形列表源
         /// </summary>
-        public static ObservableCollection<GroupLiveRoomInfo1> LiveRoomTreeViewItemsSource { get; } = new ObservableCollection<GroupLiveRoomInfo1>();
+        public static ObservableCollection<LiveRoomGroupInfo> LiveRoomTreeViewItemsSource { get; } = new ObservableCollection<LiveRoomGroupInfo>();
 
         /// <summary>
         /// 直播间List<LiveRoomInfo>列表源
@@ -65,10 +65,10 @@ namespace RenmeNo.ViewModels
             //创建一级和二级目录
             if (LiveRoomTreeViewItemsSource.Count < 1 && dict is not null)
             {
-                GroupLiveRoomInfo1 groupData;
+                LiveRoomGroupInfo groupData;
                 foreach (var kv in dict)
                 {
-                    groupData = new GroupLiveRoomInfo1
+                    groupData = new LiveRoomGroupInfo
                     {
                         Id = "G" + (int)kv.Key,
                         Name = LibHelper.GetEnumDes(kv.Key),
@@ -97,15 +97,15 @@ namespace RenmeNo.ViewModels
             {
                 //一级节点
                 string gKey = "G" + (int)kv.Key;
-                GroupLiveRoomInfo1? group1 = LiveRoomTreeViewItemsSource.FirstOrDefault(f => f.Id == gKey);
+                LiveRoomGroupInfo? group1 = LiveRoomTreeViewItemsSource.FirstOrDefault(f => f.Id == gKey);
                 if (group1 is null)
                 {
                     continue;
                 }
                 foreach (var item in kv.Value)
                 {
-                    var group2 = group1.Children.FirstOrDefault(f => f.Id == item.Id) as GroupLiveRoomInfo2;
-                    UpdateGroupLiveRoomInfo2(group1, group2, item, videoPageTypeArr);
+                    var group2 = group1.Children.FirstOrDefault(f => f.Id == item.Id) as GroupLiveRoomInfo;
+                    UpdateGroupLiveRoomInfo(group1, group2, item, videoPageTypeArr);
                 }
                 //删除服务器上已不存在的直播间
                 foreach (var group2 in group1.Children.Where(w => !kv.Value.Any(a => a.Id == w.Id)).ToList())
@@ -158,12 +158,12 @@ namespace RenmeNo.ViewModels
             }
         }
 
-        static void UpdateGroupLiveRoomInfo2(GroupLiveRoomInfo1 group1, GroupLiveRoomInfo2? group2, LiveRoomInfo item, Array videoPageTypeArr)
+        static void UpdateGroupLiveRoomInfo(LiveRoomGroupInfo group1, GroupLiveRoomInfo? group2, LiveRoomInfo item, Array videoPageTypeArr)
         {
             if (group2 is null)
             {
                 //创建
-                group2 = new GroupLiveRoomInfo2
+                group2 = new GroupLiveRoomInfo
                 {
                     Id = item.Id,
                     Name = item.Name,
@@ -205,7 +205,7 @@ namespace RenmeNo.ViewModels
             {
                 if (group.Id == groupzbid)
                 {
-                    var group2 = group.Children.FirstOrDefault(f => f.Id == zbid) as GroupLiveRoomInfo2;
+                    var group2 = group.Children.FirstOrDefault(f => f.Id == zbid) as GroupLiveRoomInfo;
                     if (group2 is not null)
                     {
                         return group2.Children.FirstOrDefault(f => f.PageType == pageType && f.Id == zbid);

@@ -92,7 +92,7 @@ namespace RenmeNo.ViewModels
                 LibHelper.LogFatal(ex, @"VMMain::Logout");
             }
         }
-        internal void HideToHideToSysTray()
+        internal void HideToSysTray()
         {
             Hide();
             IsShowInTaskbar = false;
@@ -123,7 +123,7 @@ namespace RenmeNo.ViewModels
             {
                 if (NortaRixVideoDownloader.ViewModels.LVMLocator.SettingContext.IsHideToSysTray)
                 {
-                    HideToHideToSysTray();
+                    HideToSysTray();
                     isCancel = true;
                 }
                 else

@@ -100,7 +100,7 @@ namespace RenmeNo.ViewModels
         /// <summary>
         /// (业务系统)
         /// </summary>
-        public string VzuiD { get => _vzuid; [MethodImpl(MethodImplOptions.Synchronized)] internal set => this.Set(ref this._vzuid, value); }
+        public string Vzuid { get => _vzuid; [MethodImpl(MethodImplOptions.Synchronized)] internal set => this.Set(ref this._vzuid, value); }
         /// <summary>
         /// (业务系统)
         /// </summary>
@@ -303,7 +303,7 @@ namespace RenmeNo.ViewModels
             }
             if (loginResultObj.TryGetValue("vzuid", out tmp))
             {
-                VMLocator.VMUserInfo.VzuiD = tmp.Value<string>();
+                VMLocator.VMUserInfo.Vzuid = tmp.Value<string>();
             }
             if (loginResultObj.TryGetValue("zbid", out tmp))
             {
@@ -369,7 +369,7 @@ namespace RenmeNo.ViewModels
             Sex = 0;
             State = 0;
             UnionID = "";
-            VzuiD = "";
+            Vzuid = "";
             Zbid = "";
             DomainUrl = "";
             ServerUrl = "";

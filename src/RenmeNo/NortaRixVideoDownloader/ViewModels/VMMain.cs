@@ -195,7 +195,7 @@ namespace RenmeNo.NortaRixVideoDownloader.ViewModels
             {
                 if (LVMLocator.SettingContext.IsHideToSysTray)
                 {
-                    HideToHideToSysTray();
+                    HideToSysTray();
                 }
                 isCancel = LVMLocator.SettingContext.IsHideToSysTray;
             }
@@ -206,7 +206,7 @@ namespace RenmeNo.NortaRixVideoDownloader.ViewModels
             }
         }
 
-        internal void HideToHideToSysTray()
+        internal void HideToSysTray()
         {
             this.Hide();
             this.IsShowInTaskbar = false;

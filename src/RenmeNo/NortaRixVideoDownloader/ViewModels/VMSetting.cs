@@ -57,11 +57,11 @@ namespace RenmeNo.NortaRixVideoDownloader.ViewModels
                     {
                         if(!VMConfig.IsNewVersion)
                         {
-                            LVMLocator.VMMain.HideToHideToSysTray();
+                            LVMLocator.VMMain.HideToSysTray();
                         }
                         else
                         {
-                            VMLocator.VMMain.HideToHideToSysTray();
+                            VMLocator.VMMain.HideToSysTray();
                         }
                         
                         DialogResult = false;
