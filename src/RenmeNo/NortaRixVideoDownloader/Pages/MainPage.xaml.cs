@@ -219,15 +219,15 @@ namespace RenmeNo.NortaRixVideoDownloader.Pages
             string sFreeSpace;
             if (lFreeSpace >= 1 * 1024 * 1024 * 1024)
             {
-                sFreeSpace = (((double)lFreeSpace) / (1 * 1024 * 1024 * 1024d)).ToString("0.00") + "GB";
+                sFreeSpace = (lFreeSpace / (1 * 1024 * 1024 * 1024d)).ToString("0.00") + "GB";
             }
             else if (lFreeSpace >= 1 * 1024 * 1024)
             {
-                sFreeSpace = (((double)lFreeSpace) / (1 * 1024 * 1024d)).ToString("0.00") + "MB";
+                sFreeSpace = (lFreeSpace / (1 * 1024 * 1024d)).ToString("0.00") + "MB";
             }
             else if (lFreeSpace >= 1024)
             {
-                sFreeSpace = (((double)lFreeSpace) / 1024d).ToString("0.00") + "KB";
+                sFreeSpace = (lFreeSpace / 1024d).ToString("0.00") + "KB";
             }
             else
             {
