@@ -758,7 +758,7 @@ namespace RenmeNo.Helpers
                 NortaRixVideoDownloader.ViewModels.LVMLocator.DownloadContext.ProcessM3u8DownloadMessage(nDownloadTaskId, nStatus, nExValue, szMessage);
                 return;
             }
-            if (nStatus == 3)     // 速度
+            if (nStatus == (int)M3U8Wrapper.DOWNLOADSTATUS.STATUS_TOTAL_SPEED)     // 速度
             {
                 if (m_RunningDict.Count < 1)
                 {
