@@ -224,13 +224,12 @@ namespace RenmeNo.ViewModels
                     {
                         return null;
                     }
-                    string encrpt = Common.AESDecrypt(System.IO.File.ReadAllText(path));
-                    if (string.IsNullOrEmpty(encrpt))
+                    string json = Common.AESDecrypt(System.IO.File.ReadAllText(path));
+                    if (string.IsNullOrEmpty(json))
                     {
                         return null;
                     }
-                    JObject jobj = JObject.Parse(encrpt);
-                    return jobj;
+                    return JObject.Parse(json);
                 }
                 catch (Exception ex)
                 {

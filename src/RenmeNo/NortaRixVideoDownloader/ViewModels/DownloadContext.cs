@@ -47,8 +47,7 @@ namespace RenmeNo.NortaRixVideoDownloader.ViewModels
 
         protected override bool DeleteData()
         {
-            bool isSuccess = LibHelper.DeleteFile(Helper.GetApplicaionDataPath("datacontext.json"));
-            return isSuccess;
+            return LibHelper.DeleteFile(Helper.GetApplicaionDataPath("datacontext.json"));
         }
 
         public void Clear()
